@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using PackageUtility.Definition;
+
+namespace TaldaZa.Models.Rendering
+{
+    public sealed class PartLog
+    {
+        public double Time { get; set; }
+
+        public List<DynamicItemLog> Parts { get; set; } = new List<DynamicItemLog>();
+
+        public PartLog(double time)
+        {
+            Time = time;
+        }
+    }
+}

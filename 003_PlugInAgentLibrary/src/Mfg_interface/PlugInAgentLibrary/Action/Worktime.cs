@@ -1,0 +1,10 @@
+using System;
+
+namespace PlugInAgentLibrary.Action
+{
+    public enum UnitOfWorktime
+    {
+        PcPerSec,
+        Sec,
+    }
+}
