@@ -46,6 +46,8 @@ namespace TaldaZa
 
         public string IconListLoadingError;
 
+        internal Uri projectUriParser;
+
         [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
         internal RuntimePolicy policy = new RuntimePolicy();
 
@@ -134,7 +136,7 @@ namespace TaldaZa
 
         private async Task InitializeAsync(string service, string feature)
         {
-            ExtensionMethods.FriendlyName = AppDomain.CurrentDomain.FriendlyName;
+            Models.ExtensionMethods.FriendlyName = AppDomain.CurrentDomain.FriendlyName;
 
             if (IsReactorController)
             {
@@ -163,7 +165,7 @@ namespace TaldaZa
 
             if (service?.StartsWith("http") == true)
             {
-                if ((ExtensionMethods.FriendlyName == "Amazon.Lambda.RuntimeSupport" || ExtensionMethods.FriendlyName == "ReactorService") && !string.IsNullOrWhiteSpace(feature))
+                if ((Models.ExtensionMethods.FriendlyName == "Amazon.Lambda.RuntimeSupport" || Models.ExtensionMethods.FriendlyName == "ReactorService") && !string.IsNullOrWhiteSpace(feature))
                 {
                     policy.MaxThreadsOfReactor = 0;
                     if (!service.EndsWith("/"))
@@ -459,19 +461,8 @@ namespace TaldaZa
 
             try
             {
-                var data = new Dictionary<string, string>();
-                data.Add("grant_type", "password");
-                data.Add("username", username);
-                data.Add("password", password);
-
-                var content = new FormUrlEncodedContent(data);
-
-                var response = await RequestAsync(RequestType.LOGIN, null, content);
-                if (response.IsSuccessStatusCode)
-                {
-                    Stream stream = await response.Content.ReadAsStreamAsync();
-                    policy.Token = DeserializeFromStream<AuthenticationToken>(stream);
-                }
+                await Login(username, password);
+                policy.Token = idToken;
 
                 if (policy.Token == null || policy.Token.Access_token == null)
                 {
@@ -482,14 +473,7 @@ namespace TaldaZa
                 await LoadIconImageDataAsync();
                 await RefreshProjectListAsync();
 
-                PVDO = new PVDOService(this);
-                ReactorService = new ReactorService(this);
-
-                if (hubConnection != null)
-                {
-                    hubConnection.Headers.Add("Authorization", new System.Net.Http.Headers.AuthenticationHeaderValue(policy.Token.Token_type, policy.Token.Access_token).ToString());
-                    await hubConnection.Start();
-                }
+                await serverLogin();
             }
             catch (Exception ex)
             {
@@ -497,6 +481,54 @@ namespace TaldaZa
                 LastError = new LastError(ex);
             }
             return IsLoggedIn;
+        }
+
+        internal AuthenticationToken idToken;
+
+        internal AuthenticationToken Idtoken => idToken;
+
+        internal async Task Login(string username, string password)
+        {
+            idToken = null;
+
+            var data = new Dictionary<string, string>();
+            data.Add("grant_type", "password");
+            data.Add("username", username);
+            data.Add("password", password);
+
+            var content = new FormUrlEncodedContent(data);
+
+            var response = await RequestAsync(RequestType.LOGIN, null, content);
+            if (response.IsSuccessStatusCode)
+            {
+                Stream stream = await response.Content.ReadAsStreamAsync();
+                idToken = DeserializeFromStream<AuthenticationToken>(stream);
+            }
+        }
+
+        internal async Task serverLogin()
+        {
+            PVDO = new PVDOService(this);
+            ReactorService = new ReactorService(this);
+
+            if (hubConnection == null)
+            {
+                InitializeSignalR();
+            }
+
+            if (hubConnection != null)
+            {
+                hubConnection.Headers.Add("Authorization", new System.Net.Http.Headers.AuthenticationHeaderValue(policy.Token.Token_type, policy.Token.Access_token).ToString());
+                await hubConnection.Start();
+            }
+        }
+
+        internal void fetchImageCache()
+        {
+            if (IconListLoadingState != "Loading" && IconList.Any(x => x.Type >= 0x00000100 && x.Data == null))
+            {
+                LoadIconImagesAsync().ConfigureAwait(false);
+            }
         }
 
         public async Task ReloadAgentModelsAsync()
@@ -696,7 +728,7 @@ namespace TaldaZa
                     var item = shared.Value ? SharedProjectList.LastOrDefault() : MyProjectList.LastOrDefault();
                     if (item != null)
                     {
-                        qs.Add(string.Format("last={0}", item));
+                        qs.Add(string.Format("last={0}", item.UpdatedLong));
                     }
                 }
                 qs.Add(string.Format("shared={0}", shared));
@@ -843,6 +875,7 @@ namespace TaldaZa
                     project.IconList = IconList;
                     project.AfterDeserializeObject(LoginUserName, true);
                     project.InitHash();
+                    projectUriParser = new Uri(policy.WebApiUri, $"{policy.ApiVersion}/Projects/{id}");
 
                     if (loadImage)
                     {
@@ -1046,6 +1079,7 @@ namespace TaldaZa
                         var str = await response.Content.ReadAsStreamAsync();
                         project.Adapt(DeserializeFromStream<Project>(str));
                         project.InitHash();
+                        projectUriParser = new Uri(policy.WebApiUri, $"{policy.ApiVersion}/Projects/{project.Id}");
 
                         var mode = (type == RequestType.POST) ? ChangedMode.Created : ChangedMode.Updated;
                         UpdateProjectList(mode, new[] { new ProjectInfo(project, LoginUserName) });
@@ -1174,6 +1208,10 @@ namespace TaldaZa
 
             internal string AuthUUID;
 
+            internal UserProfile Profile = new UserProfile();
+
+            internal string RefreshTokenOption => Token?.Refresh_token;
+
             internal void DeserializeToken()
             {
             }
@@ -1198,7 +1236,7 @@ namespace TaldaZa
                         {
                             client.DefaultRequestHeaders.Add("X-UUID", feature);
                         }
-                        client.DefaultRequestHeaders.Add("X-Domain", ExtensionMethods.FriendlyName);
+                        client.DefaultRequestHeaders.Add("X-Domain", Models.ExtensionMethods.FriendlyName);
                         var response = await client.GetStringAsync(locationUri);
                         if (!string.IsNullOrEmpty(response))
                         {
@@ -1259,13 +1297,29 @@ namespace TaldaZa
             public string Api1_uri { get; set; }
             public long Valid_until { get; set; }
             public long Product_expired { get; set; }
+            public string Refresh_token { get; set; }
+            public UserProfile User { get; set; }
+
+            internal string ToRawString()
+            {
+                return Access_token;
+            }
+        }
+
+        internal sealed class UserProfile
+        {
+            public string UniqueId { get; set; }
+            public string Scope { get; set; }
+            public UserRole Role { get; set; }
+            public int? MainProjectId { get; set; }
+            public string MainProjectContact { get; set; }
         }
 
         internal bool IsReactorController
         {
             get
             {
-                return ExtensionMethods.FriendlyName == "ReactorController";
+                return Models.ExtensionMethods.FriendlyName == "ReactorController";
             }
         }
 
@@ -1298,7 +1352,7 @@ namespace TaldaZa
                     client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(policy.Token.Token_type, policy.Token.Access_token);
                     client.DefaultRequestHeaders.Add("X-TaldaZaSDK", SDK_VERSION);
                     client.DefaultRequestHeaders.Add("X-API-KEY", policy.ApiKey);
-                    client.DefaultRequestHeaders.Add("X-Domain", ExtensionMethods.FriendlyName);
+                    client.DefaultRequestHeaders.Add("X-Domain", Models.ExtensionMethods.FriendlyName);
                     client.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
 
                     uri = policy.ApiVersion + uri;

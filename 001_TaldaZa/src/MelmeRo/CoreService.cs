@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.Claims;
 using System.Linq;
 using System.Net.Http;
@@ -19,6 +20,12 @@ namespace TaldaZa
         private readonly string Authority = "https://identity.example";
         HttpClient client = new HttpClient();
         DiscoveryDocumentResponse disco;
+
+        bool bound;
+        bool refreshToken;
+        List<int> activePVADs = new List<int>();
+        string bindingToken;
+        System.Threading.Timer bind;
 
         public CoreService(int fetchProjectCount = -1, bool loadIconImage = true, bool serverEvnetEnabled = true, string authority = null)
         {
@@ -85,8 +92,13 @@ namespace TaldaZa
             idToken = new AuthenticationToken()
             {
                 Access_token = token,
+                Token_type = "bearer",
+                UserName = claims.FirstOrDefault(x => x.Type == "username")?.Value,
+                Api1_uri = claims.FirstOrDefault(x => x.Type == "api1_uri")?.Value,
                 Scope = apiScope,
             };
+
+            updatePolicy(JsonConvert.SerializeObject(idToken));
 
             policy.Profile.UniqueId = uniqueId;
             policy.Profile.Scope = apiScope;
@@ -196,6 +208,34 @@ namespace TaldaZa
                 Idtoken.User.MainProjectContact = res.Claims.Where(x => x.Type == "project_contact").FirstOrDefault().Value;
 
                 policy.Profile = Idtoken.User;
+            }
+        }
+
+        private async void BoundCallback(object state)
+        {
+            try
+            {
+                var response = await client.RequestRefreshTokenAsync(new RefreshTokenRequest
+                {
+                    Address = disco.TokenEndpoint,
+                    ClientId = "<client-id>",
+                    ClientSecret = "<client-secret>",
+
+                    RefreshToken = bindingToken
+                });
+
+                if (response.IsError)
+                {
+                    throw new HttpRequestException(response.Error);
+                }
+
+                updatePolicy(response.Json.ToString());
+
+                bindingToken = policy.RefreshTokenOption ?? bindingToken;
+            }
+            catch (Exception e)
+            {
+                LastError = new LastError(e);
             }
         }
 

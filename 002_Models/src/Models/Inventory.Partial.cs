@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using PackageUtility.Definition;
 
 namespace TaldaZa.Models
 {

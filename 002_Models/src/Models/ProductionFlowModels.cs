@@ -33,7 +33,7 @@ namespace TaldaZa.Models
 
 	string name;
 	[EditRule(Mandatory = true)]
-	public string Name { get => name; set => name = value.ValidateNotNullorWhiteSpace<string>(nameof(ProductionProcess) + "." + nameof(Name)); }
+	public string Name { get => name; set => name = value.ValidateNotNullorWhiteSpace(nameof(ProductionProcess) + "." + nameof(Name)); }
 	public string Desc { get; set; }
 
 	[JsonProperty("Visibility")]
@@ -258,7 +258,7 @@ namespace TaldaZa.Models
 	#region Properties
 	string name;
 	[EditRule(Mandatory = true)]
-	public string Name { get => name; set => name = value.ValidateNotNullorWhiteSpace<string>(nameof(Product) + "." + nameof(Name)); }
+	public string Name { get => name; set => name = value.ValidateNotNullorWhiteSpace(nameof(Product) + "." + nameof(Name)); }
 	public string Desc { get; set; }
 	#endregion
   }

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
 using Newtonsoft.Json;
-using PackageUtility.Definition;
 
 namespace TaldaZa.Models
 {

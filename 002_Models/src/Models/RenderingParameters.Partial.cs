@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PackageUtility.Definition;
 
 namespace TaldaZa.Models
 {

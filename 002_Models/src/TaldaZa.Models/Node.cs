@@ -1,7 +1,6 @@
 using System;
 using Newtonsoft.Json;
 using System.Collections.ObjectModel;
-using TaldaZa.Interface;
 
 namespace TaldaZa.Models
 {

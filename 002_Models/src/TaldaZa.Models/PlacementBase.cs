@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Dynamic;
-using TaldaZa.Interface;
 
 namespace TaldaZa.Models
 {

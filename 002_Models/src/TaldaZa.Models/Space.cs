@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using TaldaZa.Interface;
 
 namespace TaldaZa.Models
 {

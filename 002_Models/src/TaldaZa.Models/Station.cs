@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using TaldaZa.Interface;
 
 namespace TaldaZa.Models
 {

@@ -1,6 +1,5 @@
 using Microsoft.AspNet.SignalR.Client;
 using MQTTnet;
-using MQTTnet.Client;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using TaldaZa.Models.Rendering;
 using TaldaZa.Models;
 using System.Net.Http;
 using System.Linq;
-using TaldaZa.Models.Events;
 
 namespace TaldaZa {
   public sealed class ReactorService {
@@ -71,8 +69,7 @@ namespace TaldaZa {
         var message = new MqttApplicationMessageBuilder()
             .WithTopic(topic)
             .WithPayload(payload)
-            .WithExactlyOnceQoS()
-            .WithAtLeastOnceQoS()
+            .WithQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce)
             .WithRetainFlag(false)
             .Build()
             ;
@@ -131,7 +128,7 @@ namespace TaldaZa {
     /// <param name="configuration">MQTT接続設定情報</param>
     public async Task<bool> Initialize(dynamic configuration) {
       PrepareConfiguration(configuration);
-      var factory = new MqttFactory();
+      var factory = new MqttClientFactory();
       _mqttClient = factory.CreateMqttClient();
       _mqttClient.ApplicationMessageReceivedAsync += ApplicationMessageReceivedAsync;
       _mqttClient.ConnectedAsync += OnConnectedAsync;

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Security.Claims;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
-using Reactor;
 using TaldaZa.Models;
 
 

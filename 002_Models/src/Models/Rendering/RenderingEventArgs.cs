@@ -1,4 +1,3 @@
-using PackageUtility.Definition;
 
 namespace TaldaZa.Models.Rendering
 {

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using PackageUtility.Definition;
 
 namespace TaldaZa.Models.Rendering
 {
@@ -80,8 +82,28 @@ namespace TaldaZa.Models.Rendering
         // Serialize
         public string ToJson()
         {
+            return ToJson(this);
+        }
+
+        // ログを出力
+        public async Task<bool> WriteLogAsync(Stream stream, LogMode mode)
+        {
+            var json = ToJson(mode == LogMode.PartLogs ? PartLogs
+                            : mode == LogMode.StatusLogs ? StatusLogs
+                            : mode == LogMode.FlowLogs ? FlowLogs
+                            : mode == LogMode.LeadTimes ? LeadTimes
+                            : (object)this);
+            using (var writer = new StreamWriter(stream, new UTF8Encoding(false), 4096, true))
+            {
+                await writer.WriteAsync(json);
+            }
+            return true;
+        }
+
+        string ToJson(object value)
+        {
             // Output format
-            return JsonConvert.SerializeObject(this, new JsonSerializerSettings
+            return JsonConvert.SerializeObject(value, new JsonSerializerSettings
             {
                 // Exclude nulls when serializing
                 NullValueHandling = NullValueHandling.Ignore,

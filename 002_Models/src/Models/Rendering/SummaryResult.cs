@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PackageUtility.Definition;
 
 namespace TaldaZa.Models.Rendering
 {

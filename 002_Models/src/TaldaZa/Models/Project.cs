@@ -1,5 +1,4 @@
 using TaldaZa.Models;
-using TaldaZa.Models.Visualization;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,0 +1,4 @@
+namespace PlugInAgentLibrary
+{
+    public delegate void RepeatEventHandler(ILxnModel model, double sim_time);
+}
