@@ -189,7 +189,7 @@ namespace TaldaZa
             }
             else
             {
-                locationUri = new Uri("https://api.location-service.example/location");
+                locationUri = new Uri(Environment.GetEnvironmentVariable("TALDAZA_LOCATION_URI") ?? "https://api.location-service.example/location");
             }
 
             if (locationUri != null)
@@ -860,7 +860,12 @@ namespace TaldaZa
         public async Task<Project> GetProjectAsync(int id, bool loadImage = true, bool recursive = true)
         {
             var dict = new Dictionary<int, Project>();
-            return await loadProjectAsync(id, loadImage, recursive, dict);
+            var project = await loadProjectAsync(id, loadImage, recursive, dict);
+            if (project != null)
+            {
+                projectUriParser = new Uri(policy.WebApiUri, $"{policy.ApiVersion}/Projects/{id}");
+            }
+            return project;
         }
 
         private async Task<Project> loadProjectAsync(int id, bool loadImage, bool recursive, Dictionary<int, Project> dict)
@@ -875,7 +880,6 @@ namespace TaldaZa
                     project.IconList = IconList;
                     project.AfterDeserializeObject(LoginUserName, true);
                     project.InitHash();
-                    projectUriParser = new Uri(policy.WebApiUri, $"{policy.ApiVersion}/Projects/{id}");
 
                     if (loadImage)
                     {
