@@ -20,6 +20,8 @@ public static class StandInServer
         builder.Services.AddRequestDecompression();
         var store = new Store(builder.Configuration["users"] ?? Path.Combine(AppContext.BaseDirectory, "users.json"));
         builder.Services.AddSingleton(store);
+        var hub = new Hub(store);
+        builder.Services.AddSingleton(hub);
         var app = builder.Build();
         app.UseRequestDecompression();
 
@@ -96,6 +98,7 @@ public static class StandInServer
         app.MapGet("/v1/PVDO/{id:int}/Results", (HttpContext ctx, int id) => Answer(store.Job(Caller(ctx), id, false)));
         app.MapPut("/v1/PVDO/{id:int}/Cancel", (HttpContext ctx, int id) => Answer(store.Job(Caller(ctx), id, true)));
 
+        hub.Map(app);
         return app;
     }
 

@@ -31,8 +31,9 @@ public sealed class Store
     int lastId, lastPartId, lastImageId, lastJobId;
     long lastTicks;
 
-    // called with the change mode (0 created, 1 updated, 2 deleted), the project's info, its owner and access
-    public event Action<int, JObject> ProjectChanged;
+    // called with the change mode (0 created, 1 updated, 2 deleted), the project's info,
+    // and whether others than its owner may see it, or saw it before the change
+    public event Action<int, JObject, bool> ProjectChanged;
 
     public Store(string usersFile)
     {
@@ -116,7 +117,7 @@ public sealed class Store
 
     static IEnumerable<string> Tags(JObject p) => (p["tags"] as JArray)?.Select(x => (string)x) ?? Enumerable.Empty<string>();
 
-    void Notify(int mode, JObject p) => ProjectChanged?.Invoke(mode, Info(p));
+    void Notify(int mode, JObject p, int before = Denied) => ProjectChanged?.Invoke(mode, Info(p), Math.Max(before, Access(p)) > Denied);
 
     public JObject Summary(User u)
     {
@@ -214,6 +215,7 @@ public sealed class Store
 
     public (JToken, int, string) Update(User u, int id, JObject p)
     {
+        int before;
         lock (gate)
         {
             if (!projects.TryGetValue(id, out var stored) || !Visible(stored, u)) return (null, 404, $"Project {id} is not found.");
@@ -222,6 +224,7 @@ public sealed class Store
             if (Owner(stored) != u.Name && Access(p) != Access(stored)) return (null, 403, "Only the project owner can change the Access property.");
             var hasImage = (p["layouts"] as JArray)?.Any(x => x["background"]?["data"] != null) == true;
             if (!hasImage && JToken.DeepEquals(Content(p), Content(stored))) return (null, 304, null);
+            before = Access(stored);
             var now = Now();
             p["id"] = id;
             p["owner"] = stored["owner"];
@@ -231,14 +234,14 @@ public sealed class Store
             Stamp(p, stored, now);
             projects[id] = p;
         }
-        Notify(1, p);
+        Notify(1, p, before);
         return (p, 200, null);
     }
 
     public (JToken, int, string) UpdateInfos(User u, JArray items)
     {
         if (items == null) return (null, 400, "Project infos are expected.");
-        var changed = new List<JObject>();
+        var changed = new List<(JObject, int)>();
         var result = new JArray();
         lock (gate)
         {
@@ -263,13 +266,13 @@ public sealed class Store
                 {
                     stored["updated"] = Now();
                     stored["version"] = (int.Parse((string)stored["version"]) + 1).ToString();
-                    changed.Add(stored);
+                    changed.Add((stored, Access(before)));
                 }
                 result.Add(Info(stored));
             }
         }
         if (changed.Count == 0) return (null, 304, null);
-        changed.ForEach(p => Notify(1, p));
+        changed.ForEach(x => Notify(1, x.Item1, x.Item2));
         return (result, 200, null);
     }
 
