@@ -1,5 +1,5 @@
-// Stand-in for the TaldaZa web API (and, beside it, the location server), which is not to be
-// had here. It answers what the SDK asks, from what GDFService, PVDOService, ProjectInfo,
+// Stand-in for the TaldaZa web API (and, beside it, the location server, the WebAPIHub in Hub.cs
+// and the identity server in Identity.cs), which are not to be had here. It answers what the SDK asks, from what GDFService, PVDOService, ProjectInfo,
 // ProjectSumarry and LastError send and read, and keeps everything in memory.
 // Start: dotnet run --project stubs/TaldaZaServer --urls http://127.0.0.1:5080 [--users <file>]
 // The users it accepts are in users.json (name, password, an optional GUID).
@@ -99,6 +99,7 @@ public static class StandInServer
         app.MapPut("/v1/PVDO/{id:int}/Cancel", (HttpContext ctx, int id) => Answer(store.Job(Caller(ctx), id, true)));
 
         hub.Map(app);
+        Identity.Map(app, store);
         return app;
     }
 

@@ -23,7 +23,7 @@ namespace TaldaZa
 
         bool bound;
         bool refreshToken;
-        List<int> activePVADs = new List<int>();
+        internal List<int> activePVADs = new List<int>();
         string bindingToken;
         System.Threading.Timer bind;
 
