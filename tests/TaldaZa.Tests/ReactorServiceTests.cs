@@ -1,0 +1,104 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using MQTTnet;
+using MQTTnet.Server;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using TaldaZa.Models.Rendering;
+using Xunit;
+
+namespace TaldaZa.Tests;
+
+public class ReactorServiceTests
+{
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    // a real MQTT broker (MQTTnet's server) on a loopback port
+    static async Task<MqttServer> StartBroker(int port, ConcurrentQueue<string> events)
+    {
+        var factory = new MqttServerFactory();
+        var options = factory.CreateServerOptionsBuilder()
+            .WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build();
+        var broker = factory.CreateMqttServer(options);
+        broker.ClientConnectedAsync += e => { events.Enqueue("connected " + e.ClientId); return Task.CompletedTask; };
+        broker.ClientSubscribedTopicAsync += e => { events.Enqueue($"subscribed {e.ClientId} {e.TopicFilter.Topic}"); return Task.CompletedTask; };
+        await broker.StartAsync();
+        return broker;
+    }
+
+    [Fact]
+    public async Task CommandsAndRequestsGoThroughTheBroker()
+    {
+        await using var server = await StandIn.StartAsync();
+        var svc = await server.LoginAsync("alice");
+        var s = new SampleProject(svc, "Line");
+        Assert.True(await svc.UpdateAsync(s.Project));
+        var port = FreePort();
+        var events = new ConcurrentQueue<string>();
+        var broker = await StartBroker(port, events);
+
+        var watcher = new MqttClientFactory().CreateMqttClient();
+        var watched = new ConcurrentQueue<string>();
+        watcher.ApplicationMessageReceivedAsync += e => { watched.Enqueue(e.ApplicationMessage.Topic); return Task.CompletedTask; };
+        await watcher.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", port).WithClientId("watcher").Build());
+        await watcher.SubscribeAsync("request/#");
+
+        var received = new ConcurrentQueue<string>();
+        svc.ReactorService.ApplicationMessageReceived += (topic, payload) => received.Enqueue(topic);
+        Assert.True(await svc.ReactorService.Initialize("127.0.0.1", port));
+        await StandIn.Eventually(() => events.Contains("subscribed COSMOS-alice request/#"));
+
+        Assert.True(await svc.ReactorService.Command("stop", "7", 2));
+        await StandIn.Eventually(() => received.Contains("request/stop/alice/7/2") && watched.Contains("request/stop/alice/7/2"));
+        Assert.True(await svc.ReactorService.Command("status"));
+        await StandIn.Eventually(() => received.Contains("request/status/alice"));
+
+        var changed = s.Project.Clone();
+        changed.ProductionProcesses[0].Processes[0].Worktime = 99;
+        var patches = JsonConvert.DeserializeObject<JsonPatchDocument>(s.Project.CreatePatchDoc(changed));
+        await svc.ReactorService.Request(s.Project, ExecMode.Minimum, patches, true);
+        var prefix = "request/render/Line/alice/";
+        await StandIn.Eventually(() => watched.Any(x => x.StartsWith(prefix)));
+        var info = JObject.Parse(watched.First(x => x.StartsWith(prefix)).Substring(prefix.Length));
+        Assert.Equal(server.Address.TrimEnd('/'), (string)info["Host_uri"]);
+        Assert.Equal(s.Project.Id, (int)info["Project_id"]);
+        Assert.Equal(svc.policy.Token.Access_token, (string)info["Access_token"]);
+        Assert.Equal((int)ExecMode.Minimum, (int)info["ExecMode"]);
+        Assert.True((bool)info["EnableEvent"]);
+        var operation = (JObject)((JArray)info["JsonPatchDoc"]).Single();
+        Assert.Equal("replace", (string)operation["op"]);
+        Assert.Equal("/productionProcesses/0/processes/0/worktime", (string)operation["path"]);
+        Assert.Equal(99, (int)operation["value"]);
+
+        // the broker goes away and comes back: the client connects again
+        await broker.StopAsync();
+        broker.Dispose();
+        events.Clear();
+        broker = await StartBroker(port, events);
+        await StandIn.Eventually(() => events.Contains("subscribed COSMOS-alice request/#"));
+        Assert.True(await svc.ReactorService.Command("again"));
+        await StandIn.Eventually(() => received.Contains("request/again/alice"));
+        await broker.StopAsync();
+        broker.Dispose();
+    }
+
+    [Fact]
+    public async Task NoBrokerNoConnection()
+    {
+        await using var server = await StandIn.StartAsync();
+        var svc = await server.LoginAsync("carol");
+        dynamic configuration = new System.Dynamic.ExpandoObject();
+        configuration.Host = "127.0.0.1";
+        configuration.Port = FreePort();
+        await Assert.ThrowsAnyAsync<Exception>(() => (Task<bool>)svc.ReactorService.Initialize(configuration));
+        Assert.False(await svc.ReactorService.Command("status"));
+    }
+}
