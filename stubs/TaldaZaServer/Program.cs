@@ -1,11 +1,10 @@
 // Stand-in for the TaldaZa web API (and, beside it, the location server, the WebAPIHub in Hub.cs
-// and the identity server in Identity.cs), which are not to be had here. It answers what the SDK asks, from what GDFService, PVDOService, ProjectInfo,
-// ProjectSumarry and LastError send and read, and keeps everything in memory.
+// and the identity server in Identity.cs), which are not to be had here. It answers what the SDK
+// asks, from what GDFService, PVDOService, ProjectInfo, ProjectSumarry and LastError send and read,
+// and keeps everything in memory.
 // Start: dotnet run --project stubs/TaldaZaServer --urls http://127.0.0.1:5080 [--users <file>]
 // The users it accepts are in users.json (name, password, an optional GUID).
 // PVDO's server-side computation is not rebuilt: a job is only its record.
-using System.IO.Compression;
-using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -157,16 +157,17 @@ public sealed class Store
             return projects.TryGetValue(id, out var p) && Visible(p, u) ? (p, 200, null) : (null, 404, $"Project {id} is not found.");
     }
 
+    // the production processes and layouts, which the server gives ids
+    static IEnumerable<JObject> Parts(JObject p) =>
+        new[] { "productionProcesses", "layouts" }.SelectMany(k => (p[k] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>());
+
     // Keeps inline background image data as stored images and gives ids to production processes and layouts.
-    void Stamp(JObject p, JObject stored, long now)
+    void Stamp(JObject p, bool isNew, long now)
     {
-        foreach (var key in new[] { "productionProcesses", "layouts" })
+        foreach (var item in Parts(p))
         {
-            foreach (var item in (p[key] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
-            {
-                if (item["id"] == null || stored == null) item["id"] = ++lastPartId;
-                item["updated"] = now;
-            }
+            if (item["id"] == null || isNew) item["id"] = ++lastPartId;
+            item["updated"] = now;
         }
         foreach (var background in (p["layouts"] as JArray)?.Select(x => x["background"]).OfType<JObject>() ?? Enumerable.Empty<JObject>())
         {
@@ -187,7 +188,7 @@ public sealed class Store
         p["created"] = now;
         p["updated"] = now;
         p["version"] = "1";
-        Stamp(p, null, now);
+        Stamp(p, true, now);
         projects[lastId] = p;
         return p;
     }
@@ -205,7 +206,7 @@ public sealed class Store
     {
         var c = (JObject)p.DeepClone();
         foreach (var key in new[] { "id", "owner", "created", "updated", "version" }) c.Remove(key);
-        foreach (var item in new[] { "productionProcesses", "layouts" }.SelectMany(k => (c[k] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>()))
+        foreach (var item in Parts(c))
         {
             item.Remove("id");
             item.Remove("updated");
@@ -231,7 +232,7 @@ public sealed class Store
             p["created"] = stored["created"];
             p["updated"] = now;
             p["version"] = (int.Parse((string)stored["version"]) + 1).ToString();
-            Stamp(p, stored, now);
+            Stamp(p, false, now);
             projects[id] = p;
         }
         Notify(1, p, before);
@@ -311,12 +312,7 @@ public sealed class Store
         lock (gate)
         {
             foreach (JObject p in items)
-            {
-                var copy = (JObject)p.DeepClone();
-                foreach (var item in new[] { "productionProcesses", "layouts" }.SelectMany(k => (copy[k] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>()))
-                    item.Remove("id");
-                added.Add(Add(u, copy));
-            }
+                added.Add(Add(u, (JObject)p.DeepClone()));
         }
         added.ForEach(p => Notify(0, p));
         return (new JArray(added.Select(Info)), 200, null);

@@ -6,9 +6,6 @@ namespace TaldaZa.Tests;
 
 public class ProjectDocumentTests
 {
-    // No server is needed for the document jobs: nothing listens on this port.
-    static GDFService Offline() => new GDFService("http://127.0.0.1:9", serverEvnetEnabled: false);
-
     [Fact]
     public void RulesRefuseDuplicatesAndCheckReferences()
     {
@@ -85,7 +82,7 @@ public class ProjectDocumentTests
     [Fact]
     public void JsonRoundTripRebuildsReferences()
     {
-        var svc = Offline();
+        var svc = SampleProject.Offline();
         var s = new SampleProject(svc);
         var view = new AssetView("Welding") { Asset = s.Weld };
         s.Project.AssetViews.Add(view);
@@ -148,7 +145,7 @@ public class ProjectDocumentTests
         var mapping = new Mapping { Asset = child.Weld, View = view };
         module.Mappings.Add(mapping);
 
-        var json = JObjectOf(parent.Project.SerializeToJson());
+        var json = Newtonsoft.Json.Linq.JObject.Parse(parent.Project.SerializeToJson());
         var saved = json["modules"][0];
         Assert.Equal(42, (int)saved["project"]);
         Assert.Equal(0, (int)saved["layout"]);
@@ -157,12 +154,10 @@ public class ProjectDocumentTests
         Assert.Same(parent.Project, module.Parent);
     }
 
-    static Newtonsoft.Json.Linq.JObject JObjectOf(string json) => Newtonsoft.Json.Linq.JObject.Parse(json);
-
     [Fact]
     public void ChangesAreTracked()
     {
-        var svc = Offline();
+        var svc = SampleProject.Offline();
         var s = new SampleProject(svc);
         Assert.True(s.Project.IsChanged());
         s.Project.InitHash();
@@ -176,7 +171,7 @@ public class ProjectDocumentTests
     [Fact]
     public void PatchDocumentsApply()
     {
-        var svc = Offline();
+        var svc = SampleProject.Offline();
         var s = new SampleProject(svc);
         s.Project.InitHash();
         var before = s.Project.Clone();

@@ -7,12 +7,10 @@ namespace TaldaZa.Tests;
 
 public class RenderingTests
 {
-    static GDFService Offline() => new GDFService("http://127.0.0.1:9", serverEvnetEnabled: false);
-
     [Fact]
     public async Task RendersWithProgressAndWritesLogs()
     {
-        var svc = Offline();
+        var svc = SampleProject.Offline();
         var s = new SampleProject(svc);
         var result = new RenderingResult(ExecMode.Rendering);
         var seen = new List<(RunningStatus, double)>();
@@ -53,7 +51,7 @@ public class RenderingTests
     [Fact]
     public async Task CancelStopsTheRendering()
     {
-        var svc = Offline();
+        var svc = SampleProject.Offline();
         var s = new SampleProject(svc);
         var result = new RenderingResult();
         result.MessageReceived += (o, e) => { if (e.Time >= 120) result.Cancel(); };
@@ -73,7 +71,7 @@ public class RenderingTests
     [Fact]
     public async Task CachedInstanceAndPatchedRun()
     {
-        var svc = Offline();
+        var svc = SampleProject.Offline();
         svc.ClearCache();
         var s = new SampleProject(svc);
         s.Project.Id = 9001;
@@ -102,7 +100,7 @@ public class RenderingTests
         Assert.Equal(RunningStatus.Error, broken.RunningStatus);
         Assert.NotNull(svc.LastError);
 
-        // without a cached instance an engine has nothing to render from a null project
+        // after ClearCache a new engine is given the project again
         svc.ClearCache();
         var fresh = new RenderingResult();
         await svc.ExecRenderingAsync(fresh, s.Project);

@@ -15,6 +15,9 @@ sealed class SampleProject
     public Tooling Jig;
     public WorkingHourGroup Day;
 
+    // A session for the jobs that need no server: nothing listens on this port.
+    public static GDFService Offline() => new GDFService("http://127.0.0.1:9", serverEvnetEnabled: false);
+
     public SampleProject(GDFService svc = null, string name = "Line")
     {
         Project = new Project(name);

@@ -12,7 +12,6 @@ public class ServerEventTests
         await using var server = await StandIn.StartAsync();
         var alice = await server.LoginAsync("alice", events: true);
         var bob = await server.LoginAsync("bob", events: true);
-        var carol = await server.LoginAsync("carol", events: true);
         Assert.Equal("Connected", alice.ConnectionState);
         Assert.Equal("Connected", bob.ConnectionState);
         var hub = (Hub)server.App.Services.GetService(typeof(Hub));
@@ -20,8 +19,6 @@ public class ServerEventTests
 
         var seen = new ConcurrentQueue<(ChangedMode mode, string name)>();
         bob.ProjectListUpdated += (mode, items) => seen.Enqueue((mode, items.Single().Name));
-        var carolSaw = 0;
-        carol.ProjectListUpdated += (mode, items) => carolSaw++;
 
         var s = new SampleProject(alice, "Shared line");
         s.Project.Access = Shared.ReadOnly;
