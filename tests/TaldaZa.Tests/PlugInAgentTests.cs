@@ -57,5 +57,13 @@ public class PlugInAgentTests
         Assert.Equal(0.0, clone.GetSelectTypEvaluateValue(PlugInSelectType.FI));
         clone.AddSelectTypeValue(PlugInSelectType.PR, 9);
         Assert.Equal(2.5, first.GetSelectTypEvaluateValue(PlugInSelectType.PR));
+        Assert.Equal(("b", "d"), (clone.Behavior, clone.DeviceBehavior));
+
+        // a chain that loops back is cloned as a loop, with its priorities
+        last.NextAgentAction = first;
+        first.Priority = 3;
+        var loop = first.Clone(null, new Dictionary<AgentAction, AgentAction>());
+        Assert.Same(loop, loop.NextAgentAction.NextAgentAction.NextAgentAction);
+        Assert.Equal(3, loop.Priority);
     }
 }

@@ -96,16 +96,18 @@ namespace PlugInAgentLibrary.Action
                 works.Add(new PlugInTransportWork(work.PartId, work.Worktime, work.Quantity, work.MinQuantity, work.MaxQuantity));
             }
 
-            AgentAction nextAgentAction = null;
+            var clone = new AgentAction(AgentStatus, Destination, WorkPoint, Worktime, UnitOfWorktime, CanInterrupt, AgentActionCode, ActionStatusCode, GoalValue, CurrentValue, works, null, new Dictionary<PlugInSelectType, double>(SelectConditionTable), StartActionCondition?.Clone(clonedModel)) { Priority = Priority };
+            clone.SetBehaviors(Behavior, DeviceBehavior);
+            clonedActionTable.TryAdd(this, clone);
             if (NextAgentAction != null)
             {
                 if (!clonedActionTable.ContainsKey(NextAgentAction))
                 {
                     clonedActionTable[NextAgentAction] = NextAgentAction.Clone(clonedModel, clonedActionTable);
                 }
-                nextAgentAction = clonedActionTable[NextAgentAction];
+                clone.NextAgentAction = clonedActionTable[NextAgentAction];
             }
-            return new AgentAction(AgentStatus, Destination, WorkPoint, Worktime, UnitOfWorktime, CanInterrupt, AgentActionCode, ActionStatusCode, GoalValue, CurrentValue, works, nextAgentAction, new Dictionary<PlugInSelectType, double>(SelectConditionTable), StartActionCondition?.Clone(clonedModel));
+            return clone;
         }
 
         public void SetBehaviors(string behavior, string deviceBehavior)
