@@ -54,6 +54,15 @@ public class ProjectDocumentTests
         Assert.False(s.Cut.Disconnect(s.Weld));
         Assert.True(s.Cut.Remove(gadget));
         Assert.Null(s.Cut.Get(gadget));
+
+        // each base process has its own variants: another's use of a product does not count
+        var weldGadget = s.Weld.Add(gadget);
+        var cutWidget = s.Cut.Add(s.Widget);
+        Assert.Throws<ArgumentException>(() => s.Cut.Remove(gadget));
+        cutWidget.Change(gadget);
+        Assert.Same(cutWidget, s.Cut.Get(gadget));
+        Assert.Throws<ArgumentException>(() => s.Cut.Add(s.Widget).Change(gadget));
+        Assert.Same(weldGadget, s.Weld.Get(gadget));
     }
 
     [Fact]
@@ -77,6 +86,78 @@ public class ProjectDocumentTests
         Assert.Empty(schedule.Goals);
         Assert.Empty(schedule.Orders);
         Assert.DoesNotContain(s.Project.PartsList, p => p.Name == "Widget");
+
+        // a production process that is in no project yet
+        var loose = new ProductionProcess("Loose");
+        var step = new Process("Step");
+        loose.Processes.Add(step);
+        Assert.True(loose.Processes.Remove(step));
+        Assert.Null(step.Parent);
+        loose.Processes.Add(step);
+        loose.Processes.Clear();
+        Assert.Empty(loose.Processes);
+    }
+
+    [Fact]
+    public void ClearingCascadesLikeRemoving()
+    {
+        var s = new SampleProject();
+        Part bolt = new("B1", "Bolt"), nut = new("N1", "Nut"), scrap = new("S1", "Scrap");
+        var input = new InOut();
+        s.Cut.Inputs.Add(input);
+        input.Materials.Add(new Material(bolt));
+        input.Materials.Add(new Material(nut));
+        var output = new InOut();
+        s.Weld.Outputs.Add(output);
+        output.Materials.Add(new Material(scrap));
+        var rest = new InOut();
+        s.Weld.Inputs.Add(rest);
+        rest.Materials.Add(new Material(bolt));
+
+        // clearing one side of a process leaves the other side's parts alone
+        s.Weld.Inputs.Clear();
+        Assert.Null(rest.Parent);
+        Assert.Same(s.Weld, output.Parent);
+        Assert.Contains(scrap, s.Project.PartsList);
+        Assert.Equal(new[] { input }, bolt.Parents);
+
+        s.Cut.Inputs.Clear();
+        Assert.Null(input.Parent);
+        Assert.DoesNotContain(bolt, s.Project.PartsList);
+        Assert.DoesNotContain(nut, s.Project.PartsList);
+
+        var again = new InOut();
+        s.Cut.Inputs.Add(again);
+        again.Materials.Add(new Material(bolt));
+        again.Materials.Add(new Material(nut));
+        s.Assembly.Processes.Clear();
+        Assert.Null(s.Cut.Parent);
+        Assert.Null(s.Weld.Parent);
+        Assert.DoesNotContain(s.Project.PartsList, p => p.Id != null);
+        Assert.Empty(s.Project.StationActivities);
+        Assert.Empty(s.Project.TransportActivities);
+
+        s = new SampleProject();
+        s.Floor.Stations.Clear();
+        Assert.Null(s.S1.Parent);
+        Assert.Null(s.S2.Parent);
+        Assert.Empty(s.Project.StationActivities);
+        Assert.Empty(s.Project.TransportActivities);
+        Assert.Empty(s.Project.RenderingCondition.StationStatus);
+        var floor = new Layout("Loose");
+        var station = new Station("Loose");
+        floor.Stations.Add(station);
+        Assert.True(floor.Stations.Remove(station));
+        Assert.Null(station.Parent);
+
+        s = new SampleProject();
+        var variant = s.Cut.Add(s.Widget);
+        s.Project.Masters.Products.Clear();
+        Assert.DoesNotContain(variant, s.Assembly.Processes);
+        Assert.Empty(s.Project.StationActivities);
+        Assert.Throws<ArgumentException>(() => new Goal(s.Widget));
+        s.Assembly.Products.Add(s.Widget);
+        Assert.Same(s.Widget, s.Project.Masters.Products.Single());
     }
 
     [Fact]

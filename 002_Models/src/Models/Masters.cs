@@ -93,7 +93,7 @@ namespace TaldaZa.Models
                 {
                     var p = Parent.PartsList.Where(x => x.Id == null).ToArray();
                     foreach (var i in p)
-                    { Parent.PartsList.Remove(i); }
+                    { Parent.PartsList.Remove(i); i.product.IsValid = false; }
                 }
 
                 foreach (var i in Parent.ProductionProcesses)

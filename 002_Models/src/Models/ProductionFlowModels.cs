@@ -114,14 +114,14 @@ namespace TaldaZa.Models
 					o.Disconnect(p);
 				p.Parent = null;
 
-				var acts = Parent.StationActivities.Where(x => x.Process == p).ToArray();
+				var acts = Parent?.StationActivities.Where(x => x.Process == p).ToArray() ?? new StationActivity[0];
 				for (var i = 0; i < acts.Length; i++)
 				{
 					var act = acts[i];
 					Parent.StationActivities.Remove(act);
 				}
 
-				var tacts = Parent.TransportActivities.Where(x => x.Process == p || x.NextProcess == p).ToArray();
+				var tacts = Parent?.TransportActivities.Where(x => x.Process == p || x.NextProcess == p).ToArray() ?? new TransportActivity[0];
                 for (var i = 0; i < tacts.Length; i++)
                 {
                     var tact = tacts[i];
@@ -150,23 +150,24 @@ namespace TaldaZa.Models
 		}
 		else if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
 		{
-			var acts = Parent.StationActivities.Where(x => x.Process.Parent == this).ToArray();
+			var acts = Parent?.StationActivities.Where(x => x.Process.Parent == this).ToArray() ?? new StationActivity[0];
 			for (int j = 0; j < acts.Length; j++)
 			{
 				var act = acts[j];
 				Parent.StationActivities.Remove(act);
 			}
 
-			var tacts = Parent.TransportActivities.Where(x => x.Process.Parent == this || x.NextProcess.Parent == this).ToArray();
+			var tacts = Parent?.TransportActivities.Where(x => x.Process.Parent == this || x.NextProcess.Parent == this).ToArray() ?? new TransportActivity[0];
 			for (int j = 0; j < tacts.Length; j++)
 				Parent.TransportActivities.Remove(tacts[j]);
 
 			processIdx = 0;
 
-			foreach (var p in partsList.ToArray())
+			var detached = new System.Collections.Generic.List<Process>();
+			foreach (var p in partsList?.ToArray() ?? new Part[0])
 				foreach (var inOut in p.Parents.Where(x => x.Parent.Parent.Equals(this)).ToArray())
 				{
-					inOut.Parent.Parent = null;
+					detached.Add(inOut.Parent);
 					if (partsList != null)
 					{
 						p.Parents = p.Parents.Remove(inOut);
@@ -174,6 +175,7 @@ namespace TaldaZa.Models
 							partsList.Remove(p);
 					}
 				}
+			detached.ForEach(x => x.Parent = null);
 		}
 	}
 

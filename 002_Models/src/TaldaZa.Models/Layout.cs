@@ -202,6 +202,7 @@ namespace TaldaZa.Models
         foreach (Station station in e.OldItems)
         {
           station.Parent = null;
+          if (Parent == null) continue;
           var sas = Parent.StationActivities.Where(x => x.Station == station).ToArray();
           foreach (var sa in sas)
             Parent.StationActivities.Remove(sa);
@@ -220,6 +221,11 @@ namespace TaldaZa.Models
       if (e.Action == npc)
       {
         stationIdx = 0;
+        var removed = Parent == null ? new Station[0] : Parent.StationActivities.Select(x => x.Station)
+          .Concat(Parent.TransportActivities.SelectMany(x => new[] { x.Station, x.NextStation }))
+          .Concat(Parent.RenderingCondition.StationStatus.Select(x => x.Station))
+          .Where(x => x?.Parent == this).Distinct().ToArray();
+        Stations_CollectionChanged(sender, new NotifyCollectionChangedEventArgs(npb, removed));
       }
     }
     private void Nodes_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)

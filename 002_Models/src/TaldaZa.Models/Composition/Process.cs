@@ -246,11 +246,12 @@ namespace TaldaZa.Models
             }
             else if (e.Action == NotifyCollectionChangedAction.Reset)
             {
+                var detached = new List<InOut>();
                 foreach (var p in partsList?.ToArray() ?? new Part[0])
                 {
-                    foreach (var io in p.Parents.Where(x => x.Parent.Equals(this)).ToArray())
+                    foreach (var io in p.Parents.Where(x => x.Parent == this && !this.Inputs.Contains(x) && !this.Outputs.Contains(x)).ToArray())
                     {
-                        io.Parent = null;
+                        detached.Add(io);
                         if (partsList != null)
                         {
                             p.Parents = p.Parents.Remove(io);
@@ -261,6 +262,7 @@ namespace TaldaZa.Models
                         }
                     }
                 }
+                detached.ForEach(x => x.Parent = null);
             }
         }
 
@@ -363,7 +365,7 @@ namespace TaldaZa.Models
                 throw new ArgumentException("Invalid process specified: " + this.Name);
             }
 
-            if (product == null || !this.Parent.Products.Contains(product) || this.Parent.Processes.Any(x => x.Product == product))
+            if (product == null || !this.Parent.Products.Contains(product) || this.Parent.Processes.Any(x => x.Original == this.Original && x.Product == product))
             {
                 throw new ArgumentException("Invalid product specified: " + product?.Name);
             }
@@ -378,7 +380,7 @@ namespace TaldaZa.Models
                 throw new ArgumentException("Invalid process specified: " + this.Name);
             }
 
-            if (product == null || !this.Parent.Processes.Any(x => x.Product == product))
+            if (product == null || !this.Parent.Processes.Any(x => x.Original == this && x.Product == product))
             {
                 throw new ArgumentException("Invalid product specified: " + product?.Name);
             }

@@ -170,7 +170,7 @@ namespace TaldaZa.Models
     /// <summary>資材データ。</summary>
     public class Part
     {
-        private Product product;
+        internal Product product;
 
         private string id;
         /// <summary>この資材の id を取得する。</summary>
