@@ -1440,7 +1440,13 @@ namespace TaldaZa
 
             if (policy.MaxThreadsOfReactor > 0)
             {
-                try { pool = new Semaphore(policy.MaxThreadsOfReactor, policy.MaxThreadsOfReactor, policy.SemaphoreName); } catch { pool = new Semaphore(policy.MaxThreadsOfReactor, policy.MaxThreadsOfReactor); }
+                lock (policy)
+                {
+                    if (pool == null)
+                    {
+                        try { pool = new Semaphore(policy.MaxThreadsOfReactor, policy.MaxThreadsOfReactor, policy.SemaphoreName); } catch { pool = new Semaphore(policy.MaxThreadsOfReactor, policy.MaxThreadsOfReactor); }
+                    }
+                }
                 if (!pool.WaitOne(0))
                 {
                     result.RunningStatus = RunningStatus.Waiting;

@@ -28,10 +28,20 @@ public class ReactorServiceTests
         var options = factory.CreateServerOptionsBuilder()
             .WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build();
         var broker = factory.CreateMqttServer(options);
-        broker.ClientConnectedAsync += e => { events.Enqueue("connected " + e.ClientId); return Task.CompletedTask; };
+        broker.ClientConnectedAsync += e => { events.Enqueue($"connected {e.ClientId} {e.UserName}".TrimEnd()); return Task.CompletedTask; };
         broker.ClientSubscribedTopicAsync += e => { events.Enqueue($"subscribed {e.ClientId} {e.TopicFilter.Topic}"); return Task.CompletedTask; };
         await broker.StartAsync();
         return broker;
+    }
+
+    // a second client that sees the requests and answers on the response topics
+    static async Task<IMqttClient> StartWatcher(int port, ConcurrentQueue<(string, string)> watched)
+    {
+        var watcher = new MqttClientFactory().CreateMqttClient();
+        watcher.ApplicationMessageReceivedAsync += e => { watched.Enqueue((e.ApplicationMessage.Topic, e.ApplicationMessage.ConvertPayloadToString())); return Task.CompletedTask; };
+        await watcher.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", port).WithClientId("watcher").Build());
+        await watcher.SubscribeAsync("#");
+        return watcher;
     }
 
     [Fact]
@@ -44,30 +54,26 @@ public class ReactorServiceTests
         var port = FreePort();
         var events = new ConcurrentQueue<string>();
         var broker = await StartBroker(port, events);
+        var watched = new ConcurrentQueue<(string, string)>();
+        var watcher = await StartWatcher(port, watched);
 
-        var watcher = new MqttClientFactory().CreateMqttClient();
-        var watched = new ConcurrentQueue<string>();
-        watcher.ApplicationMessageReceivedAsync += e => { watched.Enqueue(e.ApplicationMessage.Topic); return Task.CompletedTask; };
-        await watcher.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", port).WithClientId("watcher").Build());
-        await watcher.SubscribeAsync("request/#");
-
-        var received = new ConcurrentQueue<string>();
-        svc.ReactorService.ApplicationMessageReceived += (topic, payload) => received.Enqueue(topic);
+        var received = new ConcurrentQueue<(string, string)>();
+        svc.ReactorService.ApplicationMessageReceived += (topic, payload) => received.Enqueue((topic, payload));
         Assert.True(await svc.ReactorService.Initialize("127.0.0.1", port));
-        await StandIn.Eventually(() => events.Contains("subscribed COSMOS-alice request/#"));
+        await StandIn.Eventually(() => events.Contains("subscribed COSMOS-alice response/#"));
 
         Assert.True(await svc.ReactorService.Command("stop", "7", 2));
-        await StandIn.Eventually(() => received.Contains("request/stop/alice/7/2") && watched.Contains("request/stop/alice/7/2"));
-        Assert.True(await svc.ReactorService.Command("status"));
-        await StandIn.Eventually(() => received.Contains("request/status/alice"));
+        await StandIn.Eventually(() => watched.Any(x => x.Item1 == "request/stop/alice/7/2"));
+        await watcher.PublishStringAsync("response/render/Line/alice", "done");
+        await StandIn.Eventually(() => received.Contains(("response/render/Line/alice", "done")));
+        Assert.DoesNotContain(received, x => x.Item1.StartsWith("request/"));
 
         var changed = s.Project.Clone();
         changed.ProductionProcesses[0].Processes[0].Worktime = 99;
         var patches = JsonConvert.DeserializeObject<JsonPatchDocument>(s.Project.CreatePatchDoc(changed));
         await svc.ReactorService.Request(s.Project, ExecMode.Minimum, patches, true);
-        var prefix = "request/render/Line/alice/";
-        await StandIn.Eventually(() => watched.Any(x => x.StartsWith(prefix)));
-        var info = JObject.Parse(watched.First(x => x.StartsWith(prefix)).Substring(prefix.Length));
+        await StandIn.Eventually(() => watched.Any(x => x.Item1 == "request/render/Line/alice"));
+        var info = JObject.Parse(watched.First(x => x.Item1 == "request/render/Line/alice").Item2);
         Assert.Equal(server.Address.TrimEnd('/'), (string)info["Host_uri"]);
         Assert.Equal(s.Project.Id, (int)info["Project_id"]);
         Assert.Equal(svc.policy.Token.Access_token, (string)info["Access_token"]);
@@ -83,9 +89,43 @@ public class ReactorServiceTests
         broker.Dispose();
         events.Clear();
         broker = await StartBroker(port, events);
-        await StandIn.Eventually(() => events.Contains("subscribed COSMOS-alice request/#"));
+        await StandIn.Eventually(() => events.Contains("subscribed COSMOS-alice response/#"));
+        watcher = await StartWatcher(port, watched);
         Assert.True(await svc.ReactorService.Command("again"));
-        await StandIn.Eventually(() => received.Contains("request/again/alice"));
+        await StandIn.Eventually(() => watched.Any(x => x.Item1 == "request/again/alice"));
+        await broker.StopAsync();
+        broker.Dispose();
+    }
+
+    [Fact]
+    public async Task ConfigurationSetsTopicsCredentialsAndTls()
+    {
+        await using var server = await StandIn.StartAsync();
+        var svc = await server.LoginAsync("alice");
+        var port = FreePort();
+        var events = new ConcurrentQueue<string>();
+        var broker = await StartBroker(port, events);
+        var watched = new ConcurrentQueue<(string, string)>();
+        await StartWatcher(port, watched);
+
+        dynamic configuration = new System.Dynamic.ExpandoObject();
+        configuration.Host = "127.0.0.1";
+        configuration.Port = port;
+        configuration.Subscribe = "answers/#";
+        configuration.Publish = "ask";
+        dynamic credentials = new System.Dynamic.ExpandoObject();
+        credentials.UserName = "reactor";
+        credentials.Password = "secret";
+        configuration.Credentials = credentials;
+        Assert.True(await (Task<bool>)svc.ReactorService.Initialize(configuration));
+        await StandIn.Eventually(() => events.Contains("connected COSMOS-alice reactor") && events.Contains("subscribed COSMOS-alice answers/#"));
+        Assert.True(await svc.ReactorService.Command("status"));
+        await StandIn.Eventually(() => watched.Any(x => x.Item1 == "ask/status/alice"));
+
+        // TLS asked for: no plain connection to a broker that does not speak it
+        configuration.Tls = true;
+        var other = await server.LoginAsync("bob");
+        await Assert.ThrowsAnyAsync<Exception>(() => (Task<bool>)other.ReactorService.Initialize(configuration));
         await broker.StopAsync();
         broker.Dispose();
     }

@@ -49,6 +49,30 @@ public class RenderingTests
     }
 
     [Fact]
+    public async Task ParallelRenderingsWaitTheirTurn()
+    {
+        var svc = SampleProject.Offline();
+        var s = new SampleProject(svc);
+        var first = new RenderingResult();
+        var second = new RenderingResult();
+        var waiting = new TaskCompletionSource();
+        second.MessageReceived += (o, e) => { if (e.RunningStatus == RunningStatus.Waiting) waiting.TrySetResult(); };
+        Task secondRun = null;
+        first.MessageReceived += (o, e) =>
+        {
+            if (secondRun != null) return;
+            secondRun = svc.ExecRenderingAsync(second, s.Project);
+            waiting.Task.Wait(TimeSpan.FromSeconds(10));
+        };
+
+        await svc.ExecRenderingAsync(first, s.Project);
+        await secondRun;
+        Assert.True(waiting.Task.IsCompleted);
+        Assert.Equal(RunningStatus.Completed, first.RunningStatus);
+        Assert.Equal(RunningStatus.Completed, second.RunningStatus);
+    }
+
+    [Fact]
     public async Task CancelStopsTheRendering()
     {
         var svc = SampleProject.Offline();

@@ -45,11 +45,15 @@ namespace TaldaZa {
     bool reconnect = true;
 
     async Task<bool> ConnectAsync() {
-      var options = new MqttClientOptionsBuilder()
+      var builder = new MqttClientOptionsBuilder()
           .WithClientId($"COSMOS-{_svc.policy.Token.UserName}")
           .WithTcpServer((string)_configuration.Host, (int?)_configuration.Port)
-          .WithCleanSession()
-          .Build();
+          .WithTlsOptions(o => o.UseTls((bool)_configuration.Tls))
+          .WithCleanSession();
+      if (_configuration.Credentials != null) {
+        builder.WithCredentials((string)_configuration.Credentials.UserName, (string)_configuration.Credentials.Password);
+      }
+      var options = builder.Build();
       await _mqttClient.ConnectAsync(options);
       return _mqttClient.IsConnected;
     }
@@ -146,7 +150,7 @@ namespace TaldaZa {
     async Task OnConnectedAsync(MqttClientConnectedEventArgs e) {
       var factory = new MqttTopicFilterBuilder();
       var topicFilter =
-        factory.WithTopic("request/#")
+        factory.WithTopic((string)_configuration.Subscribe)
         .Build();
       Console.WriteLine("MQTT client connected.");
       var status =
@@ -163,7 +167,7 @@ namespace TaldaZa {
         JsonPatchDoc = patches,
         EnableEvent = enableEvent,
       };
-      await Command($"render/{project.Name}", JsonConvert.SerializeObject(info));
+      await PublishMessageAsync($"{_configuration.Publish}/render/{project.Name}/{_svc.policy.Token.UserName}", JsonConvert.SerializeObject(info));
 
       return "";
     }
