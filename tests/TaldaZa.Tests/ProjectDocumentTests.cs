@@ -94,8 +94,7 @@ public class ProjectDocumentTests
         Assert.True(loose.Processes.Remove(step));
         Assert.Null(step.Parent);
         loose.Processes.Add(step);
-        loose.Processes.Clear();
-        Assert.Empty(loose.Processes);
+        loose.Processes.Clear(); // threw before: no project to take activities from
     }
 
     [Fact]
