@@ -187,27 +187,27 @@ namespace TaldaZa
 
         async Task updateProfile()
         {
-            if (Idtoken != null)
+            if (idToken != null)
             {
-                if (Idtoken.User.UniqueId == null)
+                if (idToken.User.UniqueId == null)
                     throw new HttpRequestException();
 
-                policy.Profile = Idtoken.User;
+                policy.Profile = idToken.User;
             }
 
-            if (Idtoken.User.MainProjectId == null && Idtoken.User.MainProjectContact == null)
+            if (idToken.User.MainProjectId == null && idToken.User.MainProjectContact == null)
             {
                 // get email and main project Id
                 var res = await client.GetUserInfoAsync(new UserInfoRequest
                 {
                     Address = disco.UserInfoEndpoint,
-                    Token = Idtoken.Access_token
+                    Token = idToken.Access_token
                 });
 
-                Idtoken.User.MainProjectId = int.Parse(res.Claims.Where(x => x.Type == "project_id").FirstOrDefault().Value);
-                Idtoken.User.MainProjectContact = res.Claims.Where(x => x.Type == "project_contact").FirstOrDefault().Value;
+                idToken.User.MainProjectId = int.Parse(res.Claims.Where(x => x.Type == "project_id").FirstOrDefault().Value);
+                idToken.User.MainProjectContact = res.Claims.Where(x => x.Type == "project_contact").FirstOrDefault().Value;
 
-                policy.Profile = Idtoken.User;
+                policy.Profile = idToken.User;
             }
         }
 

@@ -46,7 +46,7 @@ namespace TaldaZa
 
         public string IconListLoadingError;
 
-        internal Uri projectUriParser;
+        internal Uri projectUri;
 
         [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
         internal RuntimePolicy policy = new RuntimePolicy();
@@ -485,8 +485,6 @@ namespace TaldaZa
 
         internal AuthenticationToken idToken;
 
-        internal AuthenticationToken Idtoken => idToken;
-
         internal async Task Login(string username, string password)
         {
             idToken = null;
@@ -863,7 +861,7 @@ namespace TaldaZa
             var project = await loadProjectAsync(id, loadImage, recursive, dict);
             if (project != null)
             {
-                projectUriParser = new Uri(policy.WebApiUri, $"{policy.ApiVersion}/Projects/{id}");
+                projectUri = new Uri(policy.WebApiUri, $"{policy.ApiVersion}/Projects/{id}");
             }
             return project;
         }
@@ -1083,7 +1081,7 @@ namespace TaldaZa
                         var str = await response.Content.ReadAsStreamAsync();
                         project.Adapt(DeserializeFromStream<Project>(str));
                         project.InitHash();
-                        projectUriParser = new Uri(policy.WebApiUri, $"{policy.ApiVersion}/Projects/{project.Id}");
+                        projectUri = new Uri(policy.WebApiUri, $"{policy.ApiVersion}/Projects/{project.Id}");
 
                         var mode = (type == RequestType.POST) ? ChangedMode.Created : ChangedMode.Updated;
                         UpdateProjectList(mode, new[] { new ProjectInfo(project, LoginUserName) });

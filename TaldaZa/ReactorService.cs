@@ -160,8 +160,8 @@ namespace TaldaZa {
 
     public async Task<string> Request(Project project, ExecMode execMode = ExecMode.Rendering, JsonPatchDocument patches = null, bool enableEvent = false) {
       var info = new RenderingInfo {
-        Host_uri = $"{_svc.projectUriParser.Scheme}://{_svc.projectUriParser.Host}{(_svc.projectUriParser.IsDefaultPort ? "":$":{_svc.projectUriParser.Port}")}",
-        Project_id = int.Parse(_svc.projectUriParser.AbsolutePath.Split('/').Last()),
+        Host_uri = $"{_svc.projectUri.Scheme}://{_svc.projectUri.Host}{(_svc.projectUri.IsDefaultPort ? "":$":{_svc.projectUri.Port}")}",
+        Project_id = int.Parse(_svc.projectUri.AbsolutePath.Split('/').Last()),
         Access_token = _svc.policy.Token.ToRawString(),
         ExecMode = execMode,
         JsonPatchDoc = patches,

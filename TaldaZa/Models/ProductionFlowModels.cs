@@ -72,26 +72,26 @@ namespace TaldaZa.Models
 
                 if (partsList != null)
                 {
-					var bands = new System.Collections.Generic.List<Part>();
+					var addingParts = new System.Collections.Generic.List<Part>();
 					foreach (var inOut in inOuts)
 					{
 						foreach (var m in inOut.Materials.Where(x => x.Id != null))
 						{
-							var band = partsList.FirstOrDefault(x => x.Id == m.Part.Id);
+							var part = partsList.FirstOrDefault(x => x.Id == m.Part.Id);
 
-							if (band == null)
+							if (part == null)
 							{
-								if (!bands.Contains(m.Part))
-									bands.Add(m.Part);
+								if (!addingParts.Contains(m.Part))
+									addingParts.Add(m.Part);
 							}
-							else if (!band.Equals(m.Part))
+							else if (!part.Equals(m.Part))
 							{
 								Processes.Remove(p);
-								throw new ArgumentException("Invalid part id specified: " + band.Id);
+								throw new ArgumentException("Invalid part id specified: " + part.Id);
 							}
 						}
 					}
-					bands.ForEach(x => partsList.Add(x));
+					addingParts.ForEach(x => partsList.Add(x));
 
 					foreach (var inOut in inOuts)
 						foreach (var m in inOut.Materials.Where(x => x.Part != null))

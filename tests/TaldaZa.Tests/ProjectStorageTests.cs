@@ -81,7 +81,7 @@ public class ProjectStorageTests
         Assert.Equal(2, svc.ProjectList.Length);
 
         var loaded = await svc.GetProjectAsync(parent.Project.Id.Value);
-        Assert.Equal(new Uri(server.Address + "v1/Projects/" + parent.Project.Id), svc.projectUriParser);
+        Assert.Equal(new Uri(server.Address + "v1/Projects/" + parent.Project.Id), svc.projectUri);
         var loadedModule = loaded.Modules.Single();
         Assert.Equal("Child", loadedModule.Project.Name);
         Assert.Same(loaded.Layouts[0], loadedModule.Layout);
