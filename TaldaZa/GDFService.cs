@@ -907,7 +907,7 @@ namespace TaldaZa
 
                                 foreach (var mapping in module.Mappings)
                                 {
-                                    mapping.Asset = module.Project.GetProcessById(mapping.AssetValue) ?? (object)module.Project.GetPlacementsById(mapping.AssetValue);
+                                    mapping.Asset = module.Project.GetProcessById(mapping.AssetValue) ?? module.Project.GetPlacementsById(mapping.AssetValue);
                                     mapping.View = module.Parent.AssetViews.FirstOrDefault(x => x.Name == mapping.ViewValue);
                                 }
                             }

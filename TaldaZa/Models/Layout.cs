@@ -187,8 +187,7 @@ namespace TaldaZa.Models
     }
     private void Stations_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
-      var npa = NotifyCollectionChangedAction.Add;
-      if (e.Action == npa)
+      if (e.Action == NotifyCollectionChangedAction.Add)
       {
         foreach (Station station in e.NewItems)
         {
@@ -196,8 +195,7 @@ namespace TaldaZa.Models
           station.Idx = stationIdx++;
         }
       }
-      var npb = NotifyCollectionChangedAction.Remove;
-      if (e.Action == npb)
+      if (e.Action == NotifyCollectionChangedAction.Remove)
       {
         foreach (Station station in e.OldItems)
         {
@@ -217,21 +215,19 @@ namespace TaldaZa.Models
         foreach (var station in Stations)
           station.Idx = stationIdx++;
       }
-      var npc = NotifyCollectionChangedAction.Reset;
-      if (e.Action == npc)
+      if (e.Action == NotifyCollectionChangedAction.Reset)
       {
         stationIdx = 0;
         var removed = Parent == null ? new Station[0] : Parent.StationActivities.Select(x => x.Station)
           .Concat(Parent.TransportActivities.SelectMany(x => new[] { x.Station, x.NextStation }))
           .Concat(Parent.RenderingCondition.StationStatus.Select(x => x.Station))
           .Where(x => x?.Parent == this).Distinct().ToArray();
-        Stations_CollectionChanged(sender, new NotifyCollectionChangedEventArgs(npb, removed));
+        Stations_CollectionChanged(sender, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, removed));
       }
     }
     private void Nodes_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
-      var npa = NotifyCollectionChangedAction.Add;
-      if (e.Action == npa)
+      if (e.Action == NotifyCollectionChangedAction.Add)
       {
         foreach (Node node in e.NewItems)
         {
@@ -239,8 +235,7 @@ namespace TaldaZa.Models
           node.Idx = nodeIdx++;
         }
       }
-      var npb = NotifyCollectionChangedAction.Remove;
-      if (e.Action == npb)
+      if (e.Action == NotifyCollectionChangedAction.Remove)
       {
         foreach (Node node in e.OldItems)
         {
@@ -250,8 +245,7 @@ namespace TaldaZa.Models
         foreach (var node in Nodes)
           node.Idx = nodeIdx++;
       }
-      var npc = NotifyCollectionChangedAction.Reset;
-      if (e.Action == npc)
+      if (e.Action == NotifyCollectionChangedAction.Reset)
       {
         nodeIdx = 0;
       }

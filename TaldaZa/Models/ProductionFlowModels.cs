@@ -117,15 +117,13 @@ namespace TaldaZa.Models
 				var acts = Parent?.StationActivities.Where(x => x.Process == p).ToArray() ?? new StationActivity[0];
 				for (var i = 0; i < acts.Length; i++)
 				{
-					var act = acts[i];
-					Parent.StationActivities.Remove(act);
+					Parent.StationActivities.Remove(acts[i]);
 				}
 
 				var tacts = Parent?.TransportActivities.Where(x => x.Process == p || x.NextProcess == p).ToArray() ?? new TransportActivity[0];
                 for (var i = 0; i < tacts.Length; i++)
                 {
-                    var tact = tacts[i];
-                    Parent.TransportActivities.Remove(tact);
+                    Parent.TransportActivities.Remove(tacts[i]);
                 }
 
 				
@@ -153,8 +151,7 @@ namespace TaldaZa.Models
 			var acts = Parent?.StationActivities.Where(x => x.Process.Parent == this).ToArray() ?? new StationActivity[0];
 			for (int j = 0; j < acts.Length; j++)
 			{
-				var act = acts[j];
-				Parent.StationActivities.Remove(act);
+				Parent.StationActivities.Remove(acts[j]);
 			}
 
 			var tacts = Parent?.TransportActivities.Where(x => x.Process.Parent == this || x.NextProcess.Parent == this).ToArray() ?? new TransportActivity[0];

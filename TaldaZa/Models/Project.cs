@@ -639,11 +639,10 @@ namespace TaldaZa.Models
             var patch = formatter.Format(diff);
             if (patch.Count > 0)
             {
-                var p = JsonConvert.SerializeObject(patch, new JsonSerializerSettings()
+                return JsonConvert.SerializeObject(patch, new JsonSerializerSettings()
                 {
                     ContractResolver = new JsonPatchDiffContractResolver(),
                 });
-                return p;
             }
             return null;
         }
@@ -787,7 +786,7 @@ namespace TaldaZa.Models
             {
                 settings.NullValueHandling = NullValueHandling.Ignore;
                 settings.ContractResolver = includeAgentModel ? new ShouldSerializeContractResolver(includeBackgroundImageData)
-                    : (IContractResolver)new ExcludeAgentModelContractResolver(includeBackgroundImageData);
+                    : new ExcludeAgentModelContractResolver(includeBackgroundImageData);
             }
             return JsonConvert.SerializeObject(this, Formatting.None, settings);
         }

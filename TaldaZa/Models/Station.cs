@@ -136,8 +136,7 @@ namespace TaldaZa.Models
     /// <param name="e"></param>
     private void Ports_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
-      var npa = NotifyCollectionChangedAction.Add;
-      if (e.Action == npa)
+      if (e.Action == NotifyCollectionChangedAction.Add)
       {
         foreach (Port port in e.NewItems)
         {
@@ -145,8 +144,7 @@ namespace TaldaZa.Models
           port.Idx = portIdx++;
         }
       }
-      var npb = NotifyCollectionChangedAction.Remove;
-      if (e.Action == npb)
+      if (e.Action == NotifyCollectionChangedAction.Remove)
       {
         foreach (Port port in e.OldItems)
         {
@@ -156,8 +154,7 @@ namespace TaldaZa.Models
         foreach (var port in Ports)
           port.Idx = portIdx++;
       }
-      var npc = NotifyCollectionChangedAction.Reset;
-      if (e.Action == npc)
+      if (e.Action == NotifyCollectionChangedAction.Reset)
       {
         portIdx = 0;
       }
