@@ -550,22 +550,25 @@ namespace TaldaZa
                 {
                     var list = DeserializeFromStream<List<AgentModel>>(await response.Content.ReadAsStreamAsync());
 
-                    foreach (var item in AgentModel.Items)
+                    lock (AgentModel.ItemsLock)
                     {
-                        var newItem = list.FirstOrDefault(x => x.Name == item.Name);
-                        if (newItem != null)
+                        foreach (var item in AgentModel.Items)
                         {
-                            item.Copy(newItem);
-                            var index = list.IndexOf(newItem);
-                            list[index] = item;
+                            var newItem = list.FirstOrDefault(x => x.Name == item.Name);
+                            if (newItem != null)
+                            {
+                                item.Copy(newItem);
+                                var index = list.IndexOf(newItem);
+                                list[index] = item;
+                            }
+                            else
+                            {
+                                list.Add(item);
+                            }
                         }
-                        else
-                        {
-                            list.Add(item);
-                        }
-                    }
 
-                    AgentModel.Items = list.ToArray();
+                        AgentModel.Items = list.ToArray();
+                    }
                     AgentModel.LoadingState = "Completed";
                 }
                 else

@@ -62,6 +62,8 @@ namespace TaldaZa.Models
 		[JsonProperty]
 		public static AgentModel[] Items { get; internal set; } = new AgentModel[] { };
 
+		internal static readonly object ItemsLock = new object();
+
 
 		internal void Copy(AgentModel agent)
 		{

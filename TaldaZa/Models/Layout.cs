@@ -187,7 +187,7 @@ namespace TaldaZa.Models
     }
     private void Stations_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
-      if (e.Action == NotifyCollectionChangedAction.Add)
+      if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Replace)
       {
         foreach (Station station in e.NewItems)
         {
@@ -195,7 +195,7 @@ namespace TaldaZa.Models
           station.Idx = stationIdx++;
         }
       }
-      if (e.Action == NotifyCollectionChangedAction.Remove)
+      if (e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Replace)
       {
         foreach (Station station in e.OldItems)
         {

@@ -80,7 +80,7 @@ namespace TaldaZa.Models
                 {
                     foreach (Material mat in e.OldItems)
                     {
-                        if (mat.Part != null)
+                        if (mat.Part != null && !Materials.Any(x => x.Part == mat.Part))
                         {
                             mat.Part.Parents = mat.Part.Parents.Remove(this);
                             if (mat.Part.Parents.Length == 0)
@@ -163,7 +163,7 @@ namespace TaldaZa.Models
 
         internal Material Clone()
         {
-            return new Material() { Part = this.Part, Quantity = this.Quantity, Production = this.Production };
+            return new Material() { Part = this.Part, Id = this.id, Name = this.name, Quantity = this.Quantity, Production = this.Production };
         }
     }
 

@@ -28,7 +28,7 @@ namespace TaldaZa.Models
     public string Name
     {
       get { return name; }
-      set { if (name != value) name = value.Trim(); }
+      set { if (name != value) name = value?.Trim(); }
     }
 
     /// <summary>

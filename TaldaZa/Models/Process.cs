@@ -503,11 +503,11 @@ namespace TaldaZa.Models
 
                     foreach (var p in this.Parent.Processes.Where(x => x.Original == this && x.Product != null))
                     {
-                        var dest = p.Outputs.Where(o => o.IsFinal).First();
-                        var q = dest.Materials.First().Quantity;
+                        var dest = p.Outputs.FirstOrDefault(o => o.IsFinal && o.Destination == item);
+                        var q = dest?.Materials.First().Quantity;
                         if (q != null)
                         {
-                            p.Outputs.First(o => o.IsFinal).Materials.First().Quantity = q;
+                            p.Outputs.FirstOrDefault(o => o.IsFinal && o != dest)?.Materials.First().Quantity = q;
                         }
                     }
                 }

@@ -521,7 +521,7 @@ namespace TaldaZa.Models
         private string GetHashString(string json = null)
         {
             if (json == null) json = this.SerializeToJson(true, true);
-            return BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(json)))
+            return BitConverter.ToString(SHA256.HashData(Encoding.UTF8.GetBytes(json)))
                 .ToLower().Replace("-", "");
         }
 
@@ -567,7 +567,7 @@ namespace TaldaZa.Models
                 else throw e;
             }
             JToken token = null;
-            lock (AgentModel.Items)
+            lock (AgentModel.ItemsLock)
             {
                 var newItems = new List<AgentModel>();
                 foreach (var agent in Assets.Agents.Where(x => x.AgentModel != null))
@@ -596,6 +596,7 @@ namespace TaldaZa.Models
             }
             else
             {
+                p.jsonInitial = jsonInitial;
                 p.hashInitial = hashInitial;
                 p.hashLast = hashLast;
             }
@@ -804,13 +805,16 @@ namespace TaldaZa.Models
             {
                 if (agent.AgentModel == null && !string.IsNullOrEmpty(agent.Model))
                 {
-                    agent.AgentModel = AgentModel.Items.FirstOrDefault(a => a.Name == agent.Model);
-                    if (agent.AgentModel == null)
+                    lock (AgentModel.ItemsLock)
                     {
-                        agent.AgentModel = new AgentModel { Name = agent.Model };
-                        var modelItems = AgentModel.Items.ToList();
-                        modelItems.Add(agent.AgentModel);
-                        AgentModel.Items = modelItems.ToArray();
+                        agent.AgentModel = AgentModel.Items.FirstOrDefault(a => a.Name == agent.Model);
+                        if (agent.AgentModel == null)
+                        {
+                            agent.AgentModel = new AgentModel { Name = agent.Model };
+                            var modelItems = AgentModel.Items.ToList();
+                            modelItems.Add(agent.AgentModel);
+                            AgentModel.Items = modelItems.ToArray();
+                        }
                     }
                 }
                 if (agent.OperationAreaValue != null)

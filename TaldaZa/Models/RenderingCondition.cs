@@ -84,7 +84,7 @@ namespace TaldaZa.Models
                     StationStatus.Remove(i);
 
                     // Error notification
-                    throw new ArgumentException($"{t} station specified: {i.Station?.Name}");
+                    throw new ArgumentException($"{t} station specified: {i?.Station?.Name}");
                 }
             }
         }

@@ -54,7 +54,7 @@ namespace TaldaZa.Models
                 foreach (var i in e.NewItems.Cast<Tooling>())
                 {
                     // Filter
-                    if (!i.IsValid)
+                    if (i?.IsValid != true)
                     {
                         // Cancel
                         Toolings.Remove(i);
