@@ -53,8 +53,6 @@ namespace TaldaZa
         {
             await SetDiscoveryDocument();
 
-            var client = new HttpClient();
-
             var response = await client.IntrospectTokenAsync(new TokenIntrospectionRequest
             {
                 Address = disco.IntrospectionEndpoint,
@@ -119,9 +117,7 @@ namespace TaldaZa
             // discover endpoints from metadata
             await SetDiscoveryDocument();
 
-            var tokenClient = new HttpClient();
-
-            var tokenResponse = await tokenClient.RequestPasswordTokenAsync(new PasswordTokenRequest
+            var tokenResponse = await client.RequestPasswordTokenAsync(new PasswordTokenRequest
             {
                 Address = disco.TokenEndpoint,
 
@@ -160,6 +156,7 @@ namespace TaldaZa
                 bindingToken = policy.RefreshTokenOption;
 
                 // setup the background token renew callback
+                bind?.Dispose();
                 bind = new System.Threading.Timer(BoundCallback, null, 1000 * 60 * 5, 1000 * 60 * 8);
             }
 

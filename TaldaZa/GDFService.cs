@@ -260,11 +260,11 @@ namespace TaldaZa
             };
             hubConnection.Error += (ex) =>
             {
-                Debug.WriteLine("An error occurred during the connection{0}", ex.Message);
+                Debug.WriteLine($"An error occurred during the connection{ex.Message}");
             };
             hubConnection.Received += (str) =>
             {
-                Debug.WriteLine("Received:{0}", str);
+                Debug.WriteLine($"Received:{str}");
             };
             hubConnection.Reconnected += () =>
             {
@@ -339,7 +339,6 @@ namespace TaldaZa
                         {
                             if (mode == ChangedMode.Deleted || (item.Owner != LoginUserName && item.Access == Shared.Denied))
                             {
-                                mode = ChangedMode.Deleted;
                                 SharedProjectList.Remove(project);
                                 ProjectSummary.Update(null, -1);
                             }
@@ -753,29 +752,33 @@ namespace TaldaZa
 
             if (items != null)
             {
-                if (refresh)
+                lock (MyProjectList)
+                lock (SharedProjectList)
                 {
-                    MyProjectList.Clear();
-                    SharedProjectList.Clear();
-                }
-
-                if (items.Length > 0)
-                {
-                    if (shared != null)
+                    if (refresh)
                     {
-                        if (shared.Value)
+                        MyProjectList.Clear();
+                        SharedProjectList.Clear();
+                    }
+
+                    if (items.Length > 0)
+                    {
+                        if (shared != null)
                         {
-                            SharedProjectList.AddRange(items);
+                            if (shared.Value)
+                            {
+                                SharedProjectList.AddRange(items);
+                            }
+                            else
+                            {
+                                MyProjectList.AddRange(items);
+                            }
                         }
                         else
                         {
-                            MyProjectList.AddRange(items);
+                            MyProjectList.AddRange(items.Where(x => { return x.Owner == LoginUserName; }));
+                            SharedProjectList.AddRange(items.Where(x => { return x.Owner != LoginUserName; }));
                         }
-                    }
-                    else
-                    {
-                        MyProjectList.AddRange(items.Where(x => { return x.Owner == LoginUserName; }));
-                        SharedProjectList.AddRange(items.Where(x => { return x.Owner != LoginUserName; }));
                     }
                 }
             }
@@ -789,12 +792,12 @@ namespace TaldaZa
             var qs = new List<string>();
             if (!string.IsNullOrWhiteSpace( pattern))
             {
-                qs.Add("pattern=" + pattern);
+                qs.Add("pattern=" + Uri.EscapeDataString(pattern));
             }
 
             if (tags != null)
             {
-                qs.Add("tags=" + string.Join(",", tags));
+                qs.Add("tags=" + Uri.EscapeDataString(string.Join(",", tags)));
             }
 
             if (shared != null)
@@ -1480,9 +1483,15 @@ namespace TaldaZa
                         result.NotifyMessageReceived(e);
                     };
                     svr.MessageReceived += eventHandler;
-                    var time = svr.Execute(project, result.cts.Token, ref result);
-                    result.NotifyMessageReceived(time);
-                    svr.MessageReceived -= eventHandler;
+                    try
+                    {
+                        var time = svr.Execute(project, result.cts.Token, ref result);
+                        result.NotifyMessageReceived(time);
+                    }
+                    finally
+                    {
+                        svr.MessageReceived -= eventHandler;
+                    }
                 }
                 catch(Exception e)
                 {

@@ -167,9 +167,7 @@ namespace TaldaZa {
         JsonPatchDoc = patches,
         EnableEvent = enableEvent,
       };
-      await PublishMessageAsync($"{_configuration.Publish}/render/{project.Name}/{_svc.policy.Token.UserName}", JsonConvert.SerializeObject(info));
-
-      return "";
+      return await PublishMessageAsync($"{_configuration.Publish}/render/{project.Name}/{_svc.policy.Token.UserName}", JsonConvert.SerializeObject(info)) ? "" : null;
     }
 
     public async Task<bool> Command(string command, string id = null, int? seq = null) {
